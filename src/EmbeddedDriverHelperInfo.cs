@@ -6,6 +6,6 @@ namespace DaldeTor
         /// <summary>
         /// Expected SHA-256 of the embedded helper resource, as lowercase hex.
         /// </summary>
-        internal const string Sha256 = "b2e24d34b7b0ed603cae464f2b73ae8b4c054a98b4cacb73142730556dc081ac";
+        internal const string Sha256 = "c3dd3c908996cae684867c89c0cc5f3bf8d63f818156f29c1433e5b7cef7f307";
     }
 }

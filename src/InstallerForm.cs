@@ -222,7 +222,7 @@ namespace DaldeTor
         /// before '"' becomes 2n+1 so the quote is escaped, and a trailing run becomes 2n so the
         /// closing quote stays a delimiter. Example: C:\Dir\ becomes "C:\Dir\\".
         /// </summary>
-        private static string QuoteArgument(string value)
+        internal static string QuoteArgument(string value)
         {
             var builder = new StringBuilder("\"");
             int slashes = 0;
