@@ -6,6 +6,6 @@ namespace DaldeTor
         /// <summary>
         /// Expected SHA-256 of the embedded helper resource, as lowercase hex.
         /// </summary>
-        internal const string Sha256 = "c3dd3c908996cae684867c89c0cc5f3bf8d63f818156f29c1433e5b7cef7f307";
+        internal const string Sha256 = "fdd19ee797450c0d3a402a390fcf8ae8effc158848ea94b471d404b00d40782d";
     }
 }
