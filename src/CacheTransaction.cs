@@ -131,9 +131,13 @@ namespace DaldeTor
         internal static CacheTransaction Attach(String appRoot, String transactionId)
         {
             CacheTransaction transaction = new CacheTransaction(appRoot);
-            transaction._transactionId = CanonicalUuid(transactionId, "缓存事务 ID");
-            transaction.Status();
-            return transaction;
+            try
+            {
+                transaction._transactionId = CanonicalUuid(transactionId, "缓存事务 ID");
+                transaction.Status();
+                return transaction;
+            }
+            catch { transaction.Dispose(); throw; }
         }
 
         internal String Status()
